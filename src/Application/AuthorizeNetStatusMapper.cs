@@ -40,11 +40,11 @@ internal static class AuthorizeNetStatusMapper
 
             AuthorizeNetStatusKind.Declined => new GatewayPaymentStatus(
                 GatewayPaymentState.Declined,
-                reason: transaction.Status),
+                StatusNote: transaction.Status),
 
             _ => new GatewayPaymentStatus(
                 GatewayPaymentState.Pending,
-                reason: transaction.Status),
+                StatusNote: transaction.Status),
         };
     }
 
@@ -75,7 +75,7 @@ internal static class AuthorizeNetStatusMapper
 
             return new GatewayPaymentStatus(
                 GatewayPaymentState.Pending,
-                reason: transaction.Status);
+                StatusNote: transaction.Status);
         }
 
         // The transaction id reported is the one the gateway returned, which IsFor has just tied

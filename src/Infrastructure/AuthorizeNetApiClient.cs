@@ -10,8 +10,8 @@ using Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure.Dtos;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure.Exceptions;
 using Microsoft.Extensions.Logging;
-using Hostpanel.Sdk.Plugins.Http;
-using Hostpanel.Sdk.Plugins.Payment;
+using global::Hostpanel.Sdk.Plugins.Http;
+using global::Hostpanel.Sdk.Plugins.Payment;
 
 /// <summary>
 /// The only class that speaks HTTP with Authorize.NET, covering exactly the things the plugin does: register a
@@ -353,10 +353,10 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
     /// <summary>
     /// Any fault not listed here maps to Unreachable.
     /// </summary>
-    private static AuthorizeNetFailureKind KindOf(Hostpanel.Sdk.Plugins.Enums.PluginHttpFault fault) => fault switch
+    private static AuthorizeNetFailureKind KindOf(global::Hostpanel.Sdk.Plugins.Enums.PluginHttpFault fault) => fault switch
     {
-        Hostpanel.Sdk.Plugins.Enums.PluginHttpFault.UnusableAnswer => AuthorizeNetFailureKind.UnusableAnswer,
-        Hostpanel.Sdk.Plugins.Enums.PluginHttpFault.TimedOut => AuthorizeNetFailureKind.TimedOut,
+        global::Hostpanel.Sdk.Plugins.Enums.PluginHttpFault.UnusableAnswer => AuthorizeNetFailureKind.UnusableAnswer,
+        global::Hostpanel.Sdk.Plugins.Enums.PluginHttpFault.TimedOut => AuthorizeNetFailureKind.TimedOut,
         _ => AuthorizeNetFailureKind.Unreachable,
     };
 
