@@ -62,16 +62,17 @@ public sealed class AuthorizeNetStandIn : HttpMessageHandler
             var request = page["transactionRequest"]!;
             var profileId = (string?)request["profile"]?["customerProfileId"];
             var addsCard = (bool?)Setting(page, "hostedPaymentCustomerOptions")?["addPaymentProfile"] == true;
+            var lastFour = cardNumber[^4..];
+            var cardType = CardType(cardNumber);
             Card? card = null;
             if (addsCard && profileId is not null
                 && _profiles.TryGetValue(profileId, out var profile))
             {
-                card = new Card(NextId(), cardNumber[^4..], CardType(cardNumber)) { IsDefault = profile.Cards.Count == 0 };
+                card = new Card(NextId(), lastFour, cardType) { IsDefault = profile.Cards.Count == 0 };
                 profile.Cards.Add(card);
             }
 
-            return RecordPayment(request, cardNumber[^4..], CardType(cardNumber),
-                card is null ? null : profileId, card?.Id).Id;
+            return RecordPayment(request, lastFour, cardType, card is null ? null : profileId, card?.Id).Id;
         }
     }
 
