@@ -4,6 +4,10 @@ using Hostpanel.Sdk.Plugins.Enums;
 using Hostpanel.Sdk.Plugins.Lifecycle;
 using Hostpanel.Sdk.Plugins.Payment;
 using Hostpanel.Sdk.Plugins.StoredCredentials;
+using Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
+using Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain.Enums;
+using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure;
+using Microsoft.Extensions.Logging.Abstractions;
 
 namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Tests;
 
@@ -110,6 +114,11 @@ public sealed class JobTests
 
         var cards = await host.Gateway.ListMethodsAsync(customer, default);
         Assert.Equal([(first, false), (second, true)], cards.Select(c => (c.MethodRef, c.IsDefault)));
+        // Authorize.Net clears what a card update leaves out, so the card keeps its billing name.
+        var held = await new AuthorizeNetApiClient(new HttpClient(host.StandIn), AuthorizeNetMode.Sandbox,
+            new AuthorizeNetCredentials("example-login", "example-transaction-key"), TimeProvider.System,
+            NullLogger.Instance).GetPaymentProfilesAsync(customer, default);
+        Assert.Equal("Ruiz", (string?)held.Single(p => p.PaymentProfileId == second).BillTo?["lastName"]);
     }
 
     [Fact]

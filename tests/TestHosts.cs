@@ -33,6 +33,7 @@ internal static class TestHosts
             OrderNumber = order,
             AmountMinor = amountMinor,
             ReturnUrl = "https://panel.example.com/return",
+            PayerName = "Ana Ruiz",
             CustomerRef = customerRef,
             SavePaymentMethod = customerRef is not null,
         }, default);

@@ -188,7 +188,7 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
     public async Task MakeDefaultAsync(string customerProfileId, AuthorizeNetPaymentProfile profile, CancellationToken ct)
     {
         // A profile without a last-four fails as Unusable before any request is sent.
-        var request = AuthorizeNetRequests.MakeDefaultPaymentProfile(_credentials, customerProfileId, profile.PaymentProfileId, profile.CardLastFour ?? throw Unusable(MakeDefaultOperation));
+        var request = AuthorizeNetRequests.MakeDefaultPaymentProfile(_credentials, customerProfileId, profile.PaymentProfileId, profile.CardLastFour ?? throw Unusable(MakeDefaultOperation), profile.BillTo);
         var wire = await SendAsync<AuthorizeNetMessagesOnlyWire>(MakeDefaultOperation, request, ct);
         EnsureOk(MakeDefaultOperation, wire.Messages);
     }

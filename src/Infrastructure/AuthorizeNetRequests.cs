@@ -396,6 +396,8 @@ internal static class AuthorizeNetRequests
 
     /// <param name="cardLastFour">The last four digits of the card.</param>
 
+    /// <param name="billTo">The card's billing details, as read.</param>
+
     /// <returns>The request, as JSON text.</returns>
 
     public static string MakeDefaultPaymentProfile(
@@ -406,13 +408,17 @@ internal static class AuthorizeNetRequests
 
         string paymentProfileId,
 
-        string cardLastFour)
+        string cardLastFour,
+
+        JsonObject? billTo)
 
     {
 
         // Only the default flag changes on the card. The card number and the
 
-        // expiration date are sent in Authorize.Net's own masked form.
+        // expiration date are sent in Authorize.Net's own masked form, and the
+
+        // billing details go back as read, since an update clears what it leaves out.
 
         var payment = new JsonObject
 
@@ -439,6 +445,15 @@ internal static class AuthorizeNetRequests
             ["customerPaymentProfileId"] = paymentProfileId,
 
         };
+
+        if (billTo is not null)
+
+        {
+
+            // The billing block comes before the payment, in Authorize.Net's member order.
+            payment.Insert(0, "billTo", billTo.DeepClone());
+
+        }
 
         // The card number is the masked prefix plus the last four digits, e.g. "1111" is sent as
         // "XXXX1111".

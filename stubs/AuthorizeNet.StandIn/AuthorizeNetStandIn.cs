@@ -1,6 +1,7 @@
 // Stand-in for Authorize.Net's API, which can't be reached from here. It is not Authorize.Net: it
 // keeps one merchant account in memory and answers the requests the plug-in sends, computing every
-// answer from what it was sent. The one rule for cards: a card number ending in 0002 declines.
+// answer from what it was sent. The one rule for cards: a card number ending in 0002 declines. As
+// on Authorize.Net, a card update keeps the billing details it carries and clears what it leaves out.
 using System.Globalization;
 using System.Net;
 using System.Security.Cryptography;
@@ -68,7 +69,11 @@ public sealed class AuthorizeNetStandIn : HttpMessageHandler
             if (addsCard && profileId is not null
                 && _profiles.TryGetValue(profileId, out var profile))
             {
-                card = new Card(NextId(), lastFour, cardType) { IsDefault = profile.Cards.Count == 0 };
+                card = new Card(NextId(), lastFour, cardType)
+                {
+                    IsDefault = profile.Cards.Count == 0,
+                    BillTo = request["billTo"]?.DeepClone(),
+                };
                 profile.Cards.Add(card);
             }
 
@@ -331,6 +336,7 @@ public sealed class AuthorizeNetStandIn : HttpMessageHandler
 
         var cards = profile.Cards.Select(c => (JsonNode?)new JsonObject
         {
+            ["billTo"] = c.BillTo?.DeepClone(),
             ["customerPaymentProfileId"] = c.Id,
             ["defaultPaymentProfile"] = c.IsDefault,
             ["payment"] = new JsonObject { ["creditCard"] = MaskedCard(c.LastFour, c.CardType) },
@@ -358,7 +364,8 @@ public sealed class AuthorizeNetStandIn : HttpMessageHandler
             return Error("E00040");
         }
 
-        if ((bool?)update!["defaultPaymentProfile"] == true)
+        card.BillTo = update!["billTo"]?.DeepClone();
+        if ((bool?)update["defaultPaymentProfile"] == true)
         {
             foreach (var other in _profiles[profileId!].Cards)
             {
@@ -497,5 +504,7 @@ public sealed class AuthorizeNetStandIn : HttpMessageHandler
     private sealed record Card(string Id, string LastFour, string CardType)
     {
         public bool IsDefault { get; set; }
+
+        public JsonNode? BillTo { get; set; }
     }
 }

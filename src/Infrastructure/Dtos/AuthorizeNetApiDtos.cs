@@ -39,14 +39,15 @@ internal sealed record AuthorizeNetProfileWire(
     [property: JsonConverter(typeof(AuthorizeNetScalarTextConverter))]
     string? CustomerPaymentProfileId = null);
 
-/// <summary>A saved payment profile on the wire: its id, whether it is the default, and its payment
-/// block.</summary>
+/// <summary>A saved payment profile on the wire: its id, whether it is the default, its payment
+/// block and its billing block.</summary>
 internal sealed record AuthorizeNetPaymentProfileWire(
     [property: JsonPropertyName("customerPaymentProfileId")]
     [property: JsonConverter(typeof(AuthorizeNetScalarTextConverter))]
     string? CustomerPaymentProfileId,
     [property: JsonPropertyName("defaultPaymentProfile")] bool? DefaultPaymentProfile = null,
-    [property: JsonPropertyName("payment")] AuthorizeNetPaymentWire? Payment = null)
+    [property: JsonPropertyName("payment")] AuthorizeNetPaymentWire? Payment = null,
+    [property: JsonPropertyName("billTo")] System.Text.Json.Nodes.JsonObject? BillTo = null)
 {
     private const int CardDigits = 4;
 
@@ -69,8 +70,9 @@ internal sealed record AuthorizeNetPaymentProfileWire(
             && cardNumber[^CardDigits..].All(char.IsAsciiDigit)
                 ? cardNumber[^CardDigits..]
                 : null;
-        // A missing default flag counts the same as false; the card type passes through as read.
-        return new Domain.AuthorizeNetPaymentProfile(profileId, lastFour, card?.CardType, DefaultPaymentProfile == true);
+        // A missing default flag counts the same as false; the card type and the billing block pass
+        // through as read.
+        return new Domain.AuthorizeNetPaymentProfile(profileId, lastFour, card?.CardType, DefaultPaymentProfile == true, BillTo);
     }
 }
 
