@@ -10,6 +10,7 @@ using Renrelia.Hostpanel.Plugins.AuthorizeNet.Application.Interfaces;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain.Enums;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure;
+using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure.Configuration;
 using Renrelia.Hostpanel.Plugins.AuthorizeNet.Infrastructure.Exceptions;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
@@ -459,8 +460,8 @@ public sealed class AuthorizeNetPaymentGateway : PaymentGatewayBase, IPaymentPlu
         // Each mode reads its own pair of settings, so sandbox and production credentials are
         // never mixed.
         var (loginKey, transactionKey) = mode == AuthorizeNetMode.Sandbox
-            ? ("sandbox_login_id", "sandbox_transaction_key")
-            : ("production_login_id", "production_transaction_key");
+            ? (AuthorizeNetConfigKeys.SandboxLoginId, AuthorizeNetConfigKeys.SandboxTransactionKey)
+            : (AuthorizeNetConfigKeys.ProductionLoginId, AuthorizeNetConfigKeys.ProductionTransactionKey);
 
         var credentials = new AuthorizeNetCredentials(
             RequiredSetting(loginKey),
@@ -481,7 +482,7 @@ public sealed class AuthorizeNetPaymentGateway : PaymentGatewayBase, IPaymentPlu
             return null;
         }
 
-        var key = mode == AuthorizeNetMode.Sandbox ? "sandbox_signature_key" : "production_signature_key";
+        var key = mode == AuthorizeNetMode.Sandbox ? AuthorizeNetConfigKeys.SandboxSignatureKey : AuthorizeNetConfigKeys.ProductionSignatureKey;
         // The signature key is optional: unset, empty or blank gives null.
         var value = GetConfig(key)?.Trim();
 
@@ -501,7 +502,7 @@ public sealed class AuthorizeNetPaymentGateway : PaymentGatewayBase, IPaymentPlu
     {
         // Mode matching trims and ignores case, so " Sandbox " selects sandbox; unset or anything
         // else throws.
-        return GetConfig("mode")?.Trim().ToLowerInvariant() switch
+        return GetConfig(AuthorizeNetConfigKeys.Mode)?.Trim().ToLowerInvariant() switch
         {
             SandboxModeName => AuthorizeNetMode.Sandbox,
             ProductionModeName => AuthorizeNetMode.Production,
@@ -511,7 +512,7 @@ public sealed class AuthorizeNetPaymentGateway : PaymentGatewayBase, IPaymentPlu
 
     private AuthorizeNetCurrency ConfiguredCurrency()
     {
-        var alpha = RequiredSetting("currency");
+        var alpha = RequiredSetting(AuthorizeNetConfigKeys.Currency);
 
         // A currency code that AuthorizeNetCurrencies does not know makes every operation needing
         // the currency throw.

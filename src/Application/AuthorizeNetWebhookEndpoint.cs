@@ -65,7 +65,7 @@ internal sealed class AuthorizeNetWebhookEndpoint
             || call.Route != Route)
         {
             // Any other area, method or path gets a 404 before any signature work is done.
-            return PluginReply.Problem(404, RouteNotFoundCode);
+            return PluginReply.Problem((int)HttpStatusCode.NotFound, RouteNotFoundCode);
         }
 
         // With no key nothing can be verified, so every delivery is refused rather than accepted
@@ -126,7 +126,7 @@ internal sealed class AuthorizeNetWebhookEndpoint
     {
         foreach (var (name, values) in call.Headers)
         {
-            if (string.Equals(name, "X-ANET-Signature", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name, AuthorizeNetWebhookSignature.HeaderName, StringComparison.OrdinalIgnoreCase))
             {
                 // A header sent more than once counts as missing, so no single value is picked out
                 // from several.

@@ -43,7 +43,7 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
     private const int MaxPages = 10;
     private const int MaxBatches = 100;
     private const int MaxBodyBytes = 8 * 1024 * 1024;
-    private const int FullPageSize = 1000;
+    private const int FullPageSize = AuthorizeNetRequests.PageSize;
     private const string DateFormat = "yyyy-MM-dd'T'HH:mm:ss'Z'";
     private static ReadOnlySpan<byte> ByteOrderMark => [0xEF, 0xBB, 0xBF];
 
