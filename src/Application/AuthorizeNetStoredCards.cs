@@ -40,11 +40,11 @@ internal sealed class AuthorizeNetStoredCards
         CredentialCustomerContext context, CancellationToken ct)
     {
         ArgumentNullException.ThrowIfNull(context);
-        // The merchant id is derived from the host's client reference, so the same client
-        // reference always yields the same merchant id.
-        var merchantId = AuthorizeNetReferences.ForCustomer(context.ClientReference);
+        // The merchant customer id is derived from the host's client reference, so the same client
+        // reference always yields the same merchant customer id.
+        var merchantCustomerId = AuthorizeNetReferences.ForCustomer(context.ClientReference);
         var profileId = await _client.EnsureCustomerProfileAsync(
-            merchantId, context.Email, ct);
+            merchantCustomerId, context.Email, ct);
         return new CredentialCustomerResult(profileId);
     }
 

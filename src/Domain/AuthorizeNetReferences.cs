@@ -25,7 +25,7 @@ internal static class AuthorizeNetReferences
     /// Nineteen hex characters plus the one-letter prefix make exactly MaxReferenceLength (20). The
     /// same length serves refund, charge and customer references.
     /// </summary>
-    private const int RefundDigestLength = 19;
+    private const int DigestLength = 19;
 
     /// <summary>Whether a value is an acceptable payment reference.</summary>
     public static bool IsValidReference(string? reference) =>
@@ -89,6 +89,6 @@ internal static class AuthorizeNetReferences
         // every run.
         var digest = Convert.ToHexString(SHA256.HashData(bytes)).ToLowerInvariant();
 
-        return digest[..RefundDigestLength];
+        return digest[..DigestLength];
     }
 }

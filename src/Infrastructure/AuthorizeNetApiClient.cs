@@ -114,12 +114,12 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
         {
             throw Refused(RefundOperation, body.Errors?.FirstOrDefault()?.ErrorCode);
         }
-        var transactionIdNew = body.TransId;
+        var refundTransactionId = body.TransId;
         // An approved refund is still reported as Unusable if the answer carries no valid new
         // transaction id.
-        if (transactionIdNew is not null && AuthorizeNetReferences.IsValidTransactionId(transactionIdNew))
+        if (refundTransactionId is not null && AuthorizeNetReferences.IsValidTransactionId(refundTransactionId))
         {
-            return transactionIdNew;
+            return refundTransactionId;
         }
 
         throw Unusable(RefundOperation);
@@ -248,11 +248,11 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
     {
         // The window runs from 30 days before now up to now, taken from the injected clock and
         // written as UTC with a literal Z.
-        var window = _time.GetUtcNow();
+        var now = _time.GetUtcNow();
         var batchesRequest = AuthorizeNetRequests.SettledBatches(
             _credentials,
-            window.AddDays(-SettledLookbackDays).UtcDateTime.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture),
-            window.UtcDateTime.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture));
+            now.AddDays(-SettledLookbackDays).UtcDateTime.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture),
+            now.UtcDateTime.ToString(DateFormat, System.Globalization.CultureInfo.InvariantCulture));
         var wire = await SendAsync<AuthorizeNetBatchListWire>(ListBatchesOperation, batchesRequest, ct);
         EnsureOk(ListBatchesOperation, wire.Messages);
         var batches = wire.BatchList ?? [];
@@ -342,11 +342,11 @@ internal sealed class AuthorizeNetApiClient : IAuthorizeNetApi
             var bytes = await _pluginHttp.ReadBoundedAsync(response, MaxBodyBytes, RequestTimeout, ct);
             return Read<T>(bytes, operation);
         }
-        catch (PluginHttpException refused)
+        catch (PluginHttpException failure)
         {
-            _logger.LogWarning("Authorize.Net {Operation} did not complete: {Fault}", operation, refused.Fault);
+            _logger.LogWarning("Authorize.Net {Operation} did not complete: {Fault}", operation, failure.Fault);
             // No HTTP status is recorded here, because the exchange did not finish.
-            throw new AuthorizeNetApiException(operation, KindOf(refused.Fault), null, null, null);
+            throw new AuthorizeNetApiException(operation, KindOf(failure.Fault), null, null, null);
         }
     }
 

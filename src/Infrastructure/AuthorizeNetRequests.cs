@@ -420,7 +420,7 @@ internal static class AuthorizeNetRequests
 
         // billing details go back as read, since an update clears what it leaves out.
 
-        var payment = new JsonObject
+        var paymentProfile = new JsonObject
 
         {
 
@@ -451,7 +451,7 @@ internal static class AuthorizeNetRequests
         {
 
             // The billing block comes before the payment, in Authorize.Net's member order.
-            payment.Insert(0, "billTo", billTo.DeepClone());
+            paymentProfile.Insert(0, "billTo", billTo.DeepClone());
 
         }
 
@@ -465,7 +465,7 @@ internal static class AuthorizeNetRequests
 
             ("customerProfileId", JsonValue.Create(customerProfileId)),
 
-            ("paymentProfile", payment));
+            ("paymentProfile", paymentProfile));
 
     }
 
