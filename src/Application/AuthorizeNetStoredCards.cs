@@ -162,7 +162,7 @@ internal sealed class AuthorizeNetStoredCards
     }
 
     private StoredChargeResult Result(
-        StoredChargeOutcome outcome, string transactionId, long? amountMinor = null)
+        StoredChargeOutcome outcome, string? transactionId, long? amountMinor = null)
     {
         // The currency is set only alongside an amount, so a result never carries one without the
         // other.
@@ -181,7 +181,7 @@ internal sealed class AuthorizeNetStoredCards
     /// Authorize.Net keeps the invoice number it was given, which is what makes
     /// the reference searchable here at all.
     /// </remarks>
-    private async Task<StoredChargeResult> FindByReferenceAsync(
+    private async Task<StoredChargeResult?> FindByReferenceAsync(
         string reference, CancellationToken ct)
     {
         // The search result only counts once an entry carries exactly this invoice number, as

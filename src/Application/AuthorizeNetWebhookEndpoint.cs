@@ -38,12 +38,12 @@ internal sealed class AuthorizeNetWebhookEndpoint
     private const string TryAgain = "Try again later";
     private const string RouteNotFoundCode = "route_not_found";
 
-    private readonly string _signatureKey;
+    private readonly string? _signatureKey;
     private readonly Func<IAuthorizeNetApi> _clientFactory;
     private readonly ILogger _logger;
 
     public AuthorizeNetWebhookEndpoint(
-        string signatureKey, Func<IAuthorizeNetApi> clientFactory, ILogger logger)
+        string? signatureKey, Func<IAuthorizeNetApi> clientFactory, ILogger logger)
     {
         _signatureKey = signatureKey;
         _clientFactory = clientFactory;

@@ -1,4 +1,4 @@
 namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 
 /// <summary>The first and last name carried on a hosted-page charge.</summary>
-internal sealed record AuthorizeNetBillingName(string FirstName, string LastName);
+internal sealed record AuthorizeNetBillingName(string? FirstName, string LastName);

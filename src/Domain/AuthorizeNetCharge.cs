@@ -5,4 +5,4 @@ namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 /// <summary>
 /// A confirmed Authorize.Net charge: its kind and its transaction ID.
 /// </summary>
-internal sealed record AuthorizeNetCharge(AuthorizeNetChargeKind Kind, string TransactionId);
+internal sealed record AuthorizeNetCharge(AuthorizeNetChargeKind Kind, string? TransactionId);

@@ -8,5 +8,5 @@ namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 /// </summary>
 internal sealed record AuthorizeNetMatch(
     AuthorizeNetStatusKind Kind,
-    string TransactionId,
-    string RawStatus);
+    string? TransactionId,
+    string? RawStatus);

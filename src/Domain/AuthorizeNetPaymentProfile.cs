@@ -7,7 +7,7 @@ namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 /// </summary>
 internal sealed record AuthorizeNetPaymentProfile(
     string PaymentProfileId,
-    string CardLastFour,
-    string CardType,
+    string? CardLastFour,
+    string? CardType,
     bool IsDefault,
     System.Text.Json.Nodes.JsonObject? BillTo = null);

@@ -15,10 +15,10 @@ namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 /// <param name="PaymentProfileId">The CIM payment profile the gateway charged, when there is one.</param>
 internal sealed record AuthorizeNetTransaction(
     string TransactionId,
-    string InvoiceNumber,
+    string? InvoiceNumber,
     string Status,
-    string Amount,
-    string CardLastFour,
+    string? Amount,
+    string? CardLastFour,
     string? CustomerProfileId = null,
     string? PaymentProfileId = null)
 {

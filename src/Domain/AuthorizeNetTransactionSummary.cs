@@ -7,4 +7,4 @@ namespace Renrelia.Hostpanel.Plugins.AuthorizeNet.Domain;
 /// <param name="TransactionId">The Authorize.Net transaction id.</param>
 /// <param name="InvoiceNumber">The merchant reference Hostpanel sent as the invoice number.</param>
 /// <param name="Status">The transaction status the gateway reported.</param>
-internal sealed record AuthorizeNetTransactionSummary(string TransactionId, string InvoiceNumber, string Status);
+internal sealed record AuthorizeNetTransactionSummary(string TransactionId, string? InvoiceNumber, string Status);
