@@ -30,9 +30,9 @@ public sealed class DomainRuleTests
         ];
         AuthorizeNetTransactionSummary[] refunded = [new("11", "INV-1", "declined"), new("14", "INV-1", "refundSettledSuccessfully")];
 
-        Assert.Equal(new AuthorizeNetMatch(AuthorizeNetStatusKind.Pending, null!, "FDSPendingReview"),
+        Assert.Equal(new AuthorizeNetMatch(AuthorizeNetStatusKind.Pending, null, "FDSPendingReview"),
             AuthorizeNetMatches.Choose(found, "INV-1"));
-        Assert.Equal(new AuthorizeNetMatch(AuthorizeNetStatusKind.Declined, null!, "declined"),
+        Assert.Equal(new AuthorizeNetMatch(AuthorizeNetStatusKind.Declined, null, "declined"),
             AuthorizeNetMatches.Choose(refunded, "INV-1"));
         Assert.Equal(AuthorizeNetStatusKind.Pending, AuthorizeNetMatches.Choose([], "INV-1").Kind);
     }

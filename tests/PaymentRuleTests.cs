@@ -141,7 +141,7 @@ public sealed class PaymentRuleTests
     [Fact]
     public void Payers_LeaveOutWhatDoesNotFitAndCutNames()
     {
-        Assert.Equal(new AuthorizeNetBillingName(null!, "Cher"), AuthorizeNetPayers.SplitName(" Cher "));
+        Assert.Equal(new AuthorizeNetBillingName(null, "Cher"), AuthorizeNetPayers.SplitName(" Cher "));
         Assert.Equal(50, AuthorizeNetPayers.SplitName(new string('a', 60))!.LastName.Length);
         Assert.Null(AuthorizeNetPayers.UsablePhone(new string('1', 26)));
         Assert.Null(AuthorizeNetPayers.UsableCountry("usa"));
